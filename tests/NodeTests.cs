@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using evrelia.Logic.Verbrauchszaehler.Nodes;
+using LogicModule.Nodes.Helpers;
 using LogicModule.ObjectModel;
 using LogicModule.ObjectModel.TypeSystem;
 using Xunit;
@@ -32,6 +33,41 @@ namespace Verbrauchszaehler.Tests
         private Node _node;
         private NodeRunner _runner;
         private string _store;
+        private Kontext _kontext;
+
+        /// <summary>The stand-in context, with store reads that fail while Lesefehler is set.</summary>
+        private class Kontext : INodeContext, IPersistenceService
+        {
+            private readonly NodeContext _context;
+            public bool Lesefehler;
+
+            public Kontext(string store)
+            {
+                _context = new NodeContext(store);
+            }
+
+            public T GetService<T>()
+            {
+                return typeof(T) == typeof(IPersistenceService) ? (T)(object)this : _context.GetService<T>();
+            }
+
+            public string GetValue(LogicNodeBase node, string key)
+            {
+                if (Lesefehler)
+                    throw new CommunicationException("read failed", null);
+                return _context.GetService<IPersistenceService>().GetValue(node, key);
+            }
+
+            public void SetValue(LogicNodeBase node, string key, string value)
+            {
+                _context.GetService<IPersistenceService>().SetValue(node, key, value);
+            }
+
+            public void DeleteValue(LogicNodeBase node, string key)
+            {
+                _context.GetService<IPersistenceService>().DeleteValue(node, key);
+            }
+        }
 
         private void Start(params string[] storeLines)
         {
@@ -48,7 +84,8 @@ namespace Verbrauchszaehler.Tests
 
         private void Restart()
         {
-            _node = new Node(new NodeContext(_store));
+            _kontext = new Kontext(_store);
+            _node = new Node(_kontext);
             _runner = new NodeRunner(_node);
         }
 
@@ -219,6 +256,15 @@ namespace Verbrauchszaehler.Tests
 
             Readings("1020");
             Assert.Equal(20, Output("VerbrauchHeute"));
+
+            // A failed read stops Execute before anything is overwritten, and the next one loads.
+            Restart();
+            _kontext.Lesefehler = true;
+            Assert.Throws<CommunicationException>(() => Readings("1030"));
+            _kontext.Lesefehler = false;
+            outputs = Send("ZaehlerstandAktuell", "1030");
+            Assert.Equal("33", outputs["LetztesJahrMaerz"]);
+            Assert.Equal(30, Output("VerbrauchHeute"));
         }
 
         [Fact]

@@ -223,9 +223,9 @@ namespace evrelia.Logic.Verbrauchszaehler.Nodes
             bool initialisieren = _datennichtGeladen;
             if (_datennichtGeladen)
             {
-                _datennichtGeladen = false;
                 MigriereAltdaten(jetzt);
                 LadeAlleDaten();
+                _datennichtGeladen = false;
             }
 
             // Zero, negative, NaN and infinite readings are rejected. A meter that really reads 0
@@ -766,20 +766,17 @@ namespace evrelia.Logic.Verbrauchszaehler.Nodes
         }
 
         /// <summary>
-        /// A missing, unparsable or unreadable value returns 0, the same as "not stored". For
-        /// LetztesJahr, that starts initialisation.
+        /// A missing or unparsable value returns 0, the same as "not stored". For LetztesJahr,
+        /// that starts initialisation. A failed read is passed on, so Execute stops before it
+        /// overwrites anything.
         /// </summary>
         private double GetDouble(string key)
         {
-            try
-            {
-                string s = _persistenceService.GetValue(this, key);
-                if (string.IsNullOrEmpty(s)) return 0;
-                double v;
-                if (double.TryParse(s, System.Globalization.NumberStyles.Float,
-                    CultureInfo.InvariantCulture, out v)) return v;
-            }
-            catch (CommunicationException) { }
+            string s = _persistenceService.GetValue(this, key);
+            if (string.IsNullOrEmpty(s)) return 0;
+            double v;
+            if (double.TryParse(s, System.Globalization.NumberStyles.Float,
+                CultureInfo.InvariantCulture, out v)) return v;
             return 0;
         }
 
@@ -791,14 +788,10 @@ namespace evrelia.Logic.Verbrauchszaehler.Nodes
 
         private int GetInt(string key)
         {
-            try
-            {
-                string s = _persistenceService.GetValue(this, key);
-                if (string.IsNullOrEmpty(s)) return 0;
-                int v;
-                if (int.TryParse(s, out v)) return v;
-            }
-            catch (CommunicationException) { }
+            string s = _persistenceService.GetValue(this, key);
+            if (string.IsNullOrEmpty(s)) return 0;
+            int v;
+            if (int.TryParse(s, out v)) return v;
             return 0;
         }
 
