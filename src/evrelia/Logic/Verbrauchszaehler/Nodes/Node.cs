@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Linq;
 using LogicModule.Nodes.Helpers;
 using LogicModule.ObjectModel;
 using LogicModule.ObjectModel.TypeSystem;
@@ -775,7 +774,7 @@ namespace evrelia.Logic.Verbrauchszaehler.Nodes
             string s = _persistenceService.GetValue(this, key);
             if (string.IsNullOrEmpty(s)) return 0;
             double v;
-            if (double.TryParse(s, System.Globalization.NumberStyles.Float,
+            if (double.TryParse(s, NumberStyles.Float,
                 CultureInfo.InvariantCulture, out v)) return v;
             return 0;
         }
