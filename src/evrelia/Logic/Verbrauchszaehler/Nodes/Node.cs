@@ -555,7 +555,7 @@ namespace evrelia.Logic.Verbrauchszaehler.Nodes
         /// Im Interpolation-Modus gilt:
         ///   - Zielzeitpunkt vor dem letzten Eingangszeitpunkt: letzter Wert (kein Verbrauch in der Rückschau)
         ///   - Zielzeitpunkt nach aktuellem Eingang: aktueller Zählerstand (alle Verbräuche zählen)
-        ///   - Sonst: linear zwischen letztem Wert (bei lastTime) und aktuellem Wert (bei now)
+        ///   - Sonst: linear zwischen letztem Wert (bei letzterZeitpunkt) und aktuellem Wert (bei aktuellerZeitpunkt)
         /// </summary>
         private double BerechneStartwert(DateTime zielZeitpunkt, DateTime aktuellerZeitpunkt,
             double aktuellerZaehlerstand, double letzterZaehlerstand, string letzterZeitpunktStr)
